@@ -39,14 +39,22 @@ internal static class Program
             Category(
                 "Duplicator",
                 20,
-                Card("iscDuplicator", 10, 20),
-                Card("iscDuplicatorLarge", 10, 5),
-                Card("iscDuplicatorWild", 10, 2),
-                Card("iscDuplicatorMilitary", 10, 1)),
+                Card("iscDuplicator", 10, 20, Printer("Duplicator", 10, 11, 12)),
+                Card("iscDuplicatorLarge", 10, 5, Printer("DuplicatorLarge", 20, 21)),
+                Card("iscDuplicatorWild", 10, 2, Printer("DuplicatorWild", 30)),
+                Card("iscDuplicatorMilitary", 10, 1, Printer("DuplicatorMilitary", 40, 41))),
             Category("Misc", 5, Card("iscScrapper", 5, 10), Card("iscVoidCoinBarrel", 10, 8))
         };
         List<string> spawned = new List<string>();
-        SceneDirector.onSpawnInteractableServer += (director, spawnedObject, card) => spawned.Add(card.GetSpawnCard().name);
+        List<ShopTerminalBehavior> printers = new List<ShopTerminalBehavior>();
+        SceneDirector.onSpawnInteractableServer += (director, spawnedObject, card) =>
+        {
+            spawned.Add(card.GetSpawnCard().name);
+            if (spawnedObject.GetComponent<ShopTerminalBehavior>())
+            {
+                printers.Add(spawnedObject.GetComponent<ShopTerminalBehavior>());
+            }
+        };
         new GameObject("SceneDirector").AddComponent<SceneDirector>().Start();
         Console.WriteLine($"Spawned: {string.Join(", ", spawned)}");
         WeightedSelection<DirectorCard> campDeck = new GameObject("CampDirector").AddComponent<CampDirector>().GenerateInteractableCardSelection();
@@ -59,6 +67,48 @@ internal static class Program
             }
         }
 
+        // The spawned printers start, and a player uses the stage's shrines and a Lunar Pod.
+        foreach (ShopTerminalBehavior printer in printers)
+        {
+            printer.Start();
+            Console.WriteLine(printer
+                ? $"Printer {printer.gameObject.name} shows {ItemName(printer.CurrentPickup())}"
+                : $"Printer {printer.gameObject.name} removed");
+        }
+        GameObject player = new GameObject("Player");
+        Interactor interactor = player.AddComponent<Interactor>();
+        CharacterBody body = player.AddComponent<CharacterBody>();
+        body.master = player.AddComponent<CharacterMaster>();
+        body.master.inventory = player.AddComponent<Inventory>();
+        GameObject chanceShrinePrefab = Purchasable("ShrineChance", "SHRINE_CHANCE_NAME", 17);
+        ShrineChanceBehavior chanceShrine = chanceShrinePrefab.AddComponent<ShrineChanceBehavior>();
+        chanceShrine.costMultiplierPerPurchase = 1.5f;
+        chanceShrine.failureWeight = 9f;
+        chanceShrine.tier1Weight = 6f;
+        chanceShrine.tier2Weight = 2f;
+        chanceShrine.tier3Weight = 0.5f;
+        chanceShrine.equipmentWeight = 1.5f;
+        chanceShrine = Object.Instantiate(chanceShrinePrefab).GetComponent<ShrineChanceBehavior>();
+        ShrineChanceBehavior.onShrineChancePurchaseGlobal += (failed, user) =>
+            Console.WriteLine($"Shrine of Chance: {(failed ? "failed" : "paid out")}");
+        for (int use = 0; use < 4; use++)
+        {
+            chanceShrine.AddShrineStack(interactor);
+            chanceShrine.FixedUpdate();
+            Console.WriteLine($"Shrine of Chance price: {chanceShrine.GetComponent<PurchaseInteraction>().cost}");
+        }
+        GameObject orderShrinePrefab = new GameObject("ShrineRestack");
+        orderShrinePrefab.AddComponent<ShrineRestackBehavior>();
+        Object.Instantiate(orderShrinePrefab).GetComponent<ShrineRestackBehavior>().AddShrineStack(interactor);
+        int irradiantPearls = body.master.inventory.GetItemCount(RoR2Content.Items.ShinyPearl.itemIndex);
+        Console.WriteLine($"Shrine of Order gave: {irradiantPearls} Irradiant Pearl");
+        GameObject lunarPodPrefab = Purchasable("LunarChest", "LUNAR_CHEST_NAME", 1);
+        lunarPodPrefab.GetComponent<PurchaseInteraction>().costType = CostTypeIndex.None;
+        lunarPodPrefab.AddComponent<ChestBehavior>().dropTable = DropTable(50, 51);
+        ChestBehavior lunarPod = Object.Instantiate(lunarPodPrefab).GetComponent<ChestBehavior>();
+        lunarPod.Roll();
+        Console.WriteLine($"Lunar Pod gave: {ItemName(lunarPod.currentPickup)}");
+
         Object.Destroy(host);
     }
 
@@ -68,15 +118,38 @@ internal static class Program
     }
 
     /// <summary>
-    /// A card whose spawn card clones a prefab of the same name.
+    /// A card whose spawn card clones the prefab, or a plain one of the same name.
     /// </summary>
-    private static DirectorCard Card(string name, int cost, int weight)
+    private static DirectorCard Card(string name, int cost, int weight, GameObject prefab = null)
     {
         SpawnCard spawnCard = ScriptableObject.CreateInstance<SpawnCard>();
         spawnCard.name = name;
         spawnCard.directorCreditCost = cost;
-        spawnCard.prefab = new GameObject(name);
+        spawnCard.prefab = prefab ?? new GameObject(name);
         return new DirectorCard { spawnCard = spawnCard, selectionWeight = weight };
+    }
+
+    private static PickupDropTable DropTable(params int[] items)
+    {
+        PickupDropTable dropTable = ScriptableObject.CreateInstance<PickupDropTable>();
+        Array.ForEach(items, item => dropTable.pickups.Add(new PickupIndex(item)));
+        return dropTable;
+    }
+
+    /// <summary>
+    /// A printer prefab that prints the items of its drop table.
+    /// </summary>
+    private static GameObject Printer(string name, params int[] items)
+    {
+        GameObject prefab = new GameObject(name);
+        prefab.AddComponent<ShopTerminalBehavior>().dropTable = DropTable(items);
+        return prefab;
+    }
+
+    private static string ItemName(UniquePickup pickup)
+    {
+        ItemIndex item = PickupCatalog.GetPickupDef(pickup.pickupIndex).itemIndex;
+        return item == RoR2Content.Items.Pearl.itemIndex ? "Pearl" : $"item {(int)item}";
     }
 
     /// <summary>
