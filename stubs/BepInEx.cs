@@ -16,14 +16,11 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
 
         public string Name { get; }
-
-        public string Version { get; }
     }
 
     public static class Paths
@@ -115,11 +112,8 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
         }
-
-        public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
     }
@@ -131,23 +125,23 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        private readonly T minValue;
+
+        private readonly T maxValue;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            this.minValue = minValue;
+            this.maxValue = maxValue;
         }
-
-        public T MinValue { get; }
-
-        public T MaxValue { get; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0)
+            if (minValue.CompareTo(value) > 0)
             {
-                return MinValue;
+                return minValue;
             }
-            return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+            return maxValue.CompareTo(value) < 0 ? maxValue : value;
         }
     }
 }

@@ -235,7 +235,7 @@ namespace RoR2
 
         public int Count => choices.Count;
 
-        public float totalWeight { get; private set; }
+        private float totalWeight;
 
         public void AddChoice(ChoiceInfo choice)
         {
