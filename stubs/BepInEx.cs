@@ -92,9 +92,18 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            object value = values.TryGetValue(section + "\n" + key, out string text)
-                ? Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
-                : defaultValue;
+            object value = defaultValue;
+            if (values.TryGetValue(section + "\n" + key, out string text))
+            {
+                try
+                {
+                    value = Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    // Unreadable as T: the default stays.
+                }
+            }
             if (configDescription?.AcceptableValues != null)
             {
                 value = configDescription.AcceptableValues.Clamp(value);
