@@ -373,6 +373,7 @@ namespace DirectorStageFixes
                 case "iscshrinerestack":
                 case "iscshrinerestacksnowy":
                 case "iscshrinerestacksandy":
+                case "iscshrinerestackquest":
                     type = InteractableType.ShrineOfOrder;
                     return true;
                 case "isctemporaryitemsshop":

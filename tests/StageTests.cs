@@ -28,13 +28,13 @@ namespace DirectorStageFixes.Tests
                 0,
                 0,
                 Category("Duplicator", 10, Card("iscDuplicator", 1, 1), Card("iscDuplicatorLarge", 1, 1)),
-                Category("Misc", 10, Card("iscScrapper", 1, 1), Card("iscShrineRestackSnowy", 10, 1), Card("iscChest1", 1, 1)));
+                Category("Misc", 10, Card("iscScrapper", 1, 1), Card("iscShrineRestackSnowy", 10, 1), Card("iscShrineRestackQuest", 10, 1), Card("iscChest1", 1, 1)));
             for (int stage = 0; stage < 2; stage++)
             {
                 Population population = Populate();
                 Assert.Equal(3, population.Count("iscDuplicator") + population.Count("iscDuplicatorLarge"));
                 Assert.Equal(0, population.Count("iscScrapper"));
-                Assert.Equal(1, population.Count("iscShrineRestackSnowy"));
+                Assert.Equal(1, population.Count("iscShrineRestackSnowy") + population.Count("iscShrineRestackQuest"));
                 Assert.Equal(280 - 3 - 5, population.Count("iscChest1"));
             }
         }
