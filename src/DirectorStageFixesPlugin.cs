@@ -217,7 +217,7 @@ namespace DirectorStageFixes
             On.RoR2.SceneDirector.SelectCard += SelectUncappedCard;
             On.RoR2.ShopTerminalBehavior.Start += EnsureUniquePrinterItem;
             SceneDirector.onSpawnInteractableServer += CountInteractable;
-            Logger.LogInfo((object)"DirectorStageFixes loaded.");
+            Logger.LogInfo("DirectorStageFixes loaded.");
         }
 
         private void AddStage(string sceneName, int defaultCredits)
