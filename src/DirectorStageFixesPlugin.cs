@@ -453,7 +453,7 @@ namespace DirectorStageFixes
                     );
                 }
                 List<DirectorCard> cards = new List<DirectorCard>();
-                bool effectShrineObserved = false;
+                bool tc280Observed = false;
                 foreach (DirectorCard card in category.cards)
                 {
                     if (card == null)
@@ -505,7 +505,7 @@ namespace DirectorStageFixes
                         cards.Add(modified);
                         if (spawnCard.name == "iscBrokenMegaDrone")
                         {
-                            effectShrineObserved = true;
+                            tc280Observed = true;
                         }
                         Logger.LogInfo(
                             $"{scene}: {spawnCard.name} director cost {spawnCard.directorCreditCost} -> {modified.cost}."
@@ -546,7 +546,7 @@ namespace DirectorStageFixes
                 // The TC-280 is set to 1 and every other card is doubled. For example, with others
                 // at 3, they become 6 against the TC-280's 1, which is like 0.5 on the old scale.
                 // The checked multiply throws on int overflow instead of wrapping.
-                if (effectShrineObserved)
+                if (tc280Observed)
                 {
                     for (int i = 0; i < cards.Count; i++)
                     {
@@ -572,7 +572,7 @@ namespace DirectorStageFixes
                         bool isOrderShrine = TryGetType(card, out InteractableType type)
                             && type == InteractableType.ShrineOfOrder;
                         card.selectionWeight = isOrderShrine
-                            ? effectShrineObserved ? 2 : 1
+                            ? tc280Observed ? 2 : 1
                             : checked(card.selectionWeight * 5);
                         cards[i] = card;
                     }
