@@ -8,7 +8,7 @@ using UnityEngine.Networking;
 
 namespace DirectorStageFixes
 {
-    [BepInPlugin("cysanix.DirectorStageFixes", "DirectorStageFixes", "0.1.2")]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     public class DirectorStageFixesPlugin : BaseUnityPlugin
     {
         public const string PluginGUID = "cysanix.DirectorStageFixes";
